@@ -188,9 +188,10 @@ namespace TimeViewer
             };
             // Start the process
             process.Start();
+            process.WaitForExit();
 
-            // The same Process object is reused; the cmdkey run is not awaited, so mstsc may start
-            // before the credential is stored.
+            // The same Process object is reused; cmdkey has exited, so the credential is stored
+            // before mstsc starts.
             process.StartInfo.FileName = Environment.ExpandEnvironmentVariables("%SystemRoot%\\system32\\mstsc.exe");
             process.StartInfo.WindowStyle = ProcessWindowStyle.Normal;
             // /f opens full screen, /v names the server.

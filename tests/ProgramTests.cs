@@ -89,6 +89,23 @@ namespace TimeViewer.Tests
         }
 
         [Fact]
+        public void ConnectStoresTheLoginUnchangedBeforeOpeningTheRemoteDesktop()
+        {
+            string stubs = AppDomain.CurrentDomain.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(stubs, "stubs")))
+                stubs = Path.GetDirectoryName(stubs.TrimEnd(Path.DirectorySeparatorChar));
+            Environment.SetEnvironmentVariable("SystemRoot", Path.Combine(stubs, "stubs"));
+            Run("add", "Acme", "Europe/Berlin", "W. Europe Standard Time", "10.0.0.5", "ad min", "se\\c\"ret\\");
+            Run("connect", "Acme", "10.0.0.5");
+
+            Assert.Equal("TERMSRV/10.0.0.5\tad min\tse\\c\"ret\\\n", File.ReadAllText("cmdkey.txt"));
+            // Nothing awaits mstsc, so wait for its line.
+            for (int i = 0; i < 100 && !(File.Exists("mstsc.txt") && File.ReadAllText("mstsc.txt").EndsWith("\n")); i++)
+                System.Threading.Thread.Sleep(100);
+            Assert.Equal("server 10.0.0.5, full screen yes, user ad min\n", File.ReadAllText("mstsc.txt"));
+        }
+
+        [Fact]
         public void WrongArgumentsPrintUsageAndChangeNothing()
         {
             string output, error;
