@@ -68,13 +68,9 @@ namespace TimeViewer
         /// </summary>
         static CustomerTimeZone ToCustomer(string[] args, int start)
         {
-            IList<MstscInfo> logins = null;
+            IList<MstscInfo> logins = args.Length > start + 3 ? new List<MstscInfo>() : null;
             for (int i = start + 3; i < args.Length; i += 3)
-            {
-                if (logins == null)
-                    logins = new List<MstscInfo>();
                 logins.Add(new MstscInfo { Ip = args[i], Username = args[i + 1], Password = args[i + 2] });
-            }
             return new CustomerTimeZone { Customer = args[start], ZoneId = args[start + 1], ZoneName = args[start + 2], RDPInfos = logins };
         }
 
