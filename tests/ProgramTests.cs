@@ -50,7 +50,7 @@ namespace TimeViewer.Tests
         {
             string output, error;
             Assert.True(Run(out output, out error, args) == 0, error);
-            return output;
+            return output.Replace("\r\n", "\n");
         }
 
         [Fact]
@@ -62,7 +62,7 @@ namespace TimeViewer.Tests
             Assert.Equal(
                 "Acme\tEurope/Berlin\tW. Europe Standard Time\n\t10.0.0.5\tadmin\n\t10.0.0.6\tbackup\n" +
                 "Globex\tAsia/Tokyo\tTokyo Standard Time\n",
-                Run("list").Replace("\r\n", "\n"));
+                Run("list"));
             string saved = File.ReadAllText("CustomerTimeSlots.xml");
             Assert.DoesNotContain("Acme", saved);
             Assert.DoesNotContain("Globex", saved);
@@ -74,7 +74,7 @@ namespace TimeViewer.Tests
             Run("add", "Acme", "Europe/Berlin", "W. Europe Standard Time", "10.0.0.5", "admin", "secret");
             Run("update", "Acme", "Acme Corp", "Europe/Paris", "Romance Standard Time", "10.0.0.7", "root", "other");
 
-            Assert.Equal("Acme Corp\tEurope/Paris\tRomance Standard Time\n\t10.0.0.7\troot\n", Run("list").Replace("\r\n", "\n"));
+            Assert.Equal("Acme Corp\tEurope/Paris\tRomance Standard Time\n\t10.0.0.7\troot\n", Run("list"));
         }
 
         [Fact]
@@ -85,7 +85,7 @@ namespace TimeViewer.Tests
             Run("add", "Acme", "Europe/Paris", "Romance Standard Time");
             Run("delete", "Acme");
 
-            Assert.Equal("Globex\tAsia/Tokyo\tTokyo Standard Time\n", Run("list").Replace("\r\n", "\n"));
+            Assert.Equal("Globex\tAsia/Tokyo\tTokyo Standard Time\n", Run("list"));
         }
 
         [Fact]
