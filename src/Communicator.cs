@@ -194,9 +194,10 @@ namespace TimeViewer
             // before mstsc starts.
             process.StartInfo.FileName = Environment.ExpandEnvironmentVariables("%SystemRoot%\\system32\\mstsc.exe");
             process.StartInfo.WindowStyle = ProcessWindowStyle.Normal;
-            // /f opens full screen, /v names the server.
-            process.StartInfo.Arguments = string.Format("/f /v {0}", QuoteArgument(mstscInfo.Ip));
+            // /f opens full screen, /v: names the server.
+            process.StartInfo.Arguments = string.Format("/f /v:{0}", QuoteArgument(mstscInfo.Ip));
             process.Start();
+            process.Dispose();
         }
 
         /// <summary>
@@ -236,10 +237,11 @@ namespace TimeViewer
         {
             if (rsaKey == null)
             {
-                rsaKey = RSA.Create();
+                RSA rsa = RSA.Create();
                 // The key file must hold an RSA key in XML form with the private part, which
-                // decryption needs.
-                rsaKey.FromXmlString(File.ReadAllText(strKeyFile));
+                // decryption needs. The key is kept only once it has loaded.
+                rsa.FromXmlString(File.ReadAllText(strKeyFile));
+                rsaKey = rsa;
             }
         }
 
@@ -392,8 +394,8 @@ namespace TimeViewer
         {
             // Get a FileSecurity object that represents the current security settings.
             FileSecurity fSecurity = File.GetAccessControl(XmlFile);
-            // Add the FileSystemAccessRule to the security settings.  
-            fSecurity.AddAccessRule(new FileSystemAccessRule("DomainName\\AccountName", FileSystemRights.FullControl, AccessControlType.Allow));
+            // Add the FileSystemAccessRule for the current account to the security settings.  
+            fSecurity.AddAccessRule(new FileSystemAccessRule(Environment.UserDomainName + "\\" + Environment.UserName, FileSystemRights.FullControl, AccessControlType.Allow));
             // Set the new access settings.
             File.SetAccessControl(XmlFile, fSecurity);
         }
