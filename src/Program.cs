@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Security.Cryptography;
+using System.Security.Cryptography.Xml;
 using TimeViewer.Models;
 
 namespace TimeViewer
@@ -22,7 +23,7 @@ namespace TimeViewer
         public static int Main(string[] args)
         {
             // Mono's CryptoConfig has no algorithm for the aes256-cbc URL that Communicator.Encrypt writes.
-            CryptoConfig.AddAlgorithm(typeof(RijndaelManaged), "http://www.w3.org/2001/04/xmlenc#aes256-cbc");
+            CryptoConfig.AddAlgorithm(typeof(RijndaelManaged), EncryptedXml.XmlEncAES256Url);
             string command = args.Length > 0 ? args[0] : null;
             try
             {
