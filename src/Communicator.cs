@@ -35,7 +35,7 @@ namespace TimeViewer
         /// Used only as the key name written into the encrypted document and looked up on decrypt;
         /// both sides must use the same string or decryption finds no key.
         /// </summary>
-        const string strRSAKey = "T1m3^13W3r";
+        const string strRSAKeyName = "T1m3^13W3r";
         /// <summary>
         /// Loaded once on first use by GetRsa and kept for the life of the process.
         /// </summary>
@@ -95,7 +95,7 @@ namespace TimeViewer
             // The file must exist and be parsed as a whole document before decryption, since
             // EncryptedXml works on the full tree.
             XDocument xDoc = XDocument.Parse(File.ReadAllText(XmlFile));
-            return Decrypt(xDoc, rsaKey, strRSAKey);
+            return Decrypt(xDoc, rsaKey, strRSAKeyName);
         }
 
         public static void SaveToXml(bool isAdd, CustomerTimeZone zoneInfoCurrent)
@@ -113,7 +113,7 @@ namespace TimeViewer
                         xDoc.Root.Elements().Where(el => el.Element(strCustomer).Value.Equals(zoneInfoCurrent.Customer)).Remove();
                     // The whole TimeSlots root is re-encrypted with a new AES key on every save;
                     // saving before this would write the data in plain text.
-                    xDoc = Encrypt(xDoc, strTimeSlots, rsaKey, strRSAKey);
+                    xDoc = Encrypt(xDoc, strTimeSlots, rsaKey, strRSAKeyName);
                     xDoc.Save(XmlFile);
                 }
                 catch (Exception ex)
@@ -137,7 +137,7 @@ namespace TimeViewer
                 // renaming and editing both work; if nothing matches this just adds.
                 xDoc.Root.Elements().Where(el => el.Element(strCustomer).Value.Equals(customer)).Remove();
                 xDoc.Root.Add(AddElement(zoneInfoCurrent));
-                xDoc = Encrypt(xDoc, strTimeSlots, rsaKey, strRSAKey);
+                xDoc = Encrypt(xDoc, strTimeSlots, rsaKey, strRSAKeyName);
                 xDoc.Save(XmlFile);
             }
         }
@@ -304,9 +304,9 @@ namespace TimeViewer
             // This object symmetric key to encrypt our XML with
             ////////////////////////////////////////////////
 
-            var Key = Aes.Create();
+            var sessionKey = Aes.Create();
             // Must stay 256 to match the aes256-cbc method declared below.
-            Key.KeySize = 256;
+            sessionKey.KeySize = 256;
 
             ////////////////////////////////////////////////
             // Create a new EncryptedXml object.
@@ -315,7 +315,7 @@ namespace TimeViewer
             EncryptedXml exml = new EncryptedXml();
 
             // Encrypt the element using the symmetric key.
-            byte[] rgbOutput = exml.EncryptData(elementToEncrypt, Key, false);
+            byte[] rgbOutput = exml.EncryptData(elementToEncrypt, sessionKey, false);
 
             ////////////////////////////////////////////////
             // Upate the Xml with the new encrypted data.
@@ -334,7 +334,7 @@ namespace TimeViewer
             // and encrypted with RSA
             EncryptedKey ek = new EncryptedKey();
             // false selects PKCS#1 v1.5 padding, matching XmlEncRSA15Url set on the key below.
-            byte[] encryptedKey = EncryptedXml.EncryptKey(Key.Key, Alg, false);
+            byte[] encryptedKey = EncryptedXml.EncryptKey(sessionKey.Key, Alg, false);
             ek.CipherData = new CipherData(encryptedKey);
             ek.EncryptionMethod = new EncryptionMethod(EncryptedXml.XmlEncRSA15Url);
 
